@@ -1,0 +1,112 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using System.Web.Services;
+using System.Web.Services.Protocols;
+using Microsoft.Web.Services2;
+using WelvaLix.SoapExtensionUtil.Example;
+using Xunit;
+
+namespace WelvaLix.SoapExtensionUtil.Tests
+{
+	/// <summary>
+	/// The example site, served by example/host.sh on a free loopback port
+	/// </summary>
+	public class HostFixture : IDisposable
+	{
+		private Process _host;
+		public string Url;
+
+		public HostFixture()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+
+			string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/host.sh");
+			_host = Process.Start(new ProcessStartInfo("bash", "\"" + Path.GetFullPath(script) + "\" " + port) { UseShellExecute = false });
+			Url = "http://127.0.0.1:" + port + "/Lines.asmx";
+			for (int attempt = 0; ; attempt++)
+			{
+				try
+				{
+					new LinesClient(Url).GetLines(1);
+					return;
+				}
+				catch (Exception) when (attempt < 200 && !_host.HasExited)
+				{
+					Thread.Sleep(300);
+				}
+			}
+		}
+
+		public void Dispose()
+		{
+			// SIGTERM, so that the script stops both servers
+			Process.Start("kill", _host.Id.ToString()).WaitForExit();
+			_host.WaitForExit();
+		}
+	}
+
+	[WebServiceBinding(Name = "LinesSoap", Namespace = "http://example.org/dimebridge/")]
+	public class DisabledLinesClient : WebServicesClientProtocol
+	{
+		[SoapDocumentMethod("http://example.org/dimebridge/GetLines")]
+		[DimeBridge(Name = "ExampleDimeBridgeRequest", Enable = false)]
+		public string[] GetLines(int count)
+		{
+			return (string[])Invoke("GetLines", new object[] { count })[0];
+		}
+	}
+
+	public class DimeBridgeTests : IClassFixture<HostFixture>
+	{
+		private HostFixture _site;
+
+		public DimeBridgeTests(HostFixture site)
+		{
+			_site = site;
+		}
+
+		private static void AssertLines(int count, string[] lines)
+		{
+			Assert.Equal(count, lines.Length);
+			Assert.Equal("Line 1", lines[0]);
+			Assert.Equal("Line " + count, lines[count - 1]);
+		}
+
+		[Fact]
+		public void ResultAboveSizeThresholdComesBackThroughOneDimeAttachment()
+		{
+			LinesClient client = new LinesClient(_site.Url);
+			AssertLines(5000, client.GetLines(5000));
+			Assert.Single(client.ResponseSoapContext.Attachments);
+		}
+
+		[Fact]
+		public void ResultUnderConfiguredSizeThresholdStaysInSoapBody()
+		{
+			// above the default 5000 bytes, under the site's 20000
+			MemoryStream serialized = new MemoryStream();
+			new BinaryFormatter().Serialize(serialized, new LinesClient(_site.Url).GetLines(600));
+			Assert.InRange(serialized.Length, 5001, 20000);
+
+			LinesClient client = new LinesClient(_site.Url);
+			AssertLines(600, client.GetLines(600));
+			Assert.Empty(client.ResponseSoapContext.Attachments);
+		}
+
+		[Fact]
+		public void ClientAttributeDisablingDimeBridgeGetsLargeResultInSoapBody()
+		{
+			DisabledLinesClient client = new DisabledLinesClient { Url = _site.Url };
+			AssertLines(5000, client.GetLines(5000));
+			Assert.Empty(client.ResponseSoapContext.Attachments);
+		}
+	}
+}
