@@ -91,14 +91,15 @@ namespace WelvaLix.SoapExtensionUtil.Tests
 		[Fact]
 		public void ResultUnderConfiguredSizeThresholdStaysInSoapBody()
 		{
+			LinesClient client = new LinesClient(_site.Url);
+			string[] lines = client.GetLines(600);
+			AssertLines(600, lines);
+			Assert.Empty(client.ResponseSoapContext.Attachments);
+
 			// above the default 5000 bytes, under the site's 20000
 			MemoryStream serialized = new MemoryStream();
-			new BinaryFormatter().Serialize(serialized, new LinesClient(_site.Url).GetLines(600));
+			new BinaryFormatter().Serialize(serialized, lines);
 			Assert.InRange(serialized.Length, 5001, 20000);
-
-			LinesClient client = new LinesClient(_site.Url);
-			AssertLines(600, client.GetLines(600));
-			Assert.Empty(client.ResponseSoapContext.Attachments);
 		}
 
 		[Fact]
