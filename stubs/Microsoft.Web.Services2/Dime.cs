@@ -86,28 +86,26 @@ namespace Microsoft.Web.Services2.Dime
 		public void WriteRecord(string type, TypeFormat format, Stream body, bool last)
 		{
 			byte[] typeBytes = Encoding.UTF8.GetBytes(type);
-			MemoryStream data = new MemoryStream();
-			body.Position = 0;
-			body.CopyTo(data);
-
 			byte[] header = new byte[12];
 			header[0] = (byte)(0x08 | (_first ? 0x04 : 0) | (last ? 0x02 : 0));
 			header[1] = (byte)((int)format << 4);
 			header[6] = (byte)(typeBytes.Length >> 8);
 			header[7] = (byte)typeBytes.Length;
 			for (int i = 0; i < 4; i++)
-				header[8 + i] = (byte)(data.Length >> (24 - 8 * i));
+				header[8 + i] = (byte)(body.Length >> (24 - 8 * i));
 
 			_stream.Write(header, 0, header.Length);
-			WritePadded(typeBytes, typeBytes.Length);
-			WritePadded(data.GetBuffer(), (int)data.Length);
+			_stream.Write(typeBytes, 0, typeBytes.Length);
+			WritePadding(typeBytes.Length);
+			body.Position = 0;
+			body.CopyTo(_stream);
+			WritePadding(body.Length);
 			_first = false;
 		}
 
-		private void WritePadded(byte[] bytes, int length)
+		private void WritePadding(long length)
 		{
-			_stream.Write(bytes, 0, length);
-			_stream.Write(new byte[3], 0, (4 - length % 4) % 4);
+			_stream.Write(new byte[3], 0, (int)((4 - length % 4) % 4));
 		}
 	}
 
