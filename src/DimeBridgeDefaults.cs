@@ -149,6 +149,9 @@ namespace WelvaLix.SoapExtensionUtil
 				System.Diagnostics.Trace.WriteLine(
 					string.Format("NopSoapExtension Internal Error at {0}.{1}, error = {2}",
 					message.GetType().Name, message.Stage.ToString(), e.Message));
+				// On the server the result stays in the SOAP body; the client's caller must not get a null or wrong one
+				if (message is SoapClientMessage)
+					throw;
 			}
 		} // ProcessMessage
 

@@ -1,13 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Services;
 using System.Web.Services.Protocols;
 using Microsoft.Web.Services2;
+using Microsoft.Web.Services2.Dime;
 using WelvaLix.SoapExtensionUtil.Example;
 using Xunit;
 
@@ -23,11 +27,7 @@ namespace WelvaLix.SoapExtensionUtil.Tests
 
 		public HostFixture()
 		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-
+			int port = FreePort();
 			string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/host.sh");
 			_host = Process.Start(new ProcessStartInfo("bash", "\"" + Path.GetFullPath(script) + "\" " + port) { UseShellExecute = false });
 			Url = "http://127.0.0.1:" + port + "/Lines.asmx";
@@ -43,6 +43,15 @@ namespace WelvaLix.SoapExtensionUtil.Tests
 					Thread.Sleep(300);
 				}
 			}
+		}
+
+		public static int FreePort()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
 		}
 
 		public void Dispose()
@@ -108,6 +117,43 @@ namespace WelvaLix.SoapExtensionUtil.Tests
 			DisabledLinesClient client = new DisabledLinesClient { Url = _site.Url };
 			AssertLines(5000, client.GetLines(5000));
 			Assert.Empty(client.ResponseSoapContext.Attachments);
+		}
+
+		/// <summary>
+		/// A server answers with an emptied result and an attachment that does not hold a string[]
+		/// </summary>
+		[Theory]
+		[InlineData("image/png", "wrong attachment type")]
+		public async Task AttachmentNotHoldingTheResultTypeFailsTheCall(string attachmentType, string error)
+		{
+			string url = "http://127.0.0.1:" + HostFixture.FreePort() + "/";
+			HttpListener server = new HttpListener();
+			server.Prefixes.Add(url);
+			server.Start();
+			Task answer = Task.Run(() =>
+			{
+				HttpListenerResponse response = server.GetContext().Response;
+				response.ContentType = "application/dime";
+				MemoryStream envelope = new MemoryStream(Encoding.UTF8.GetBytes(
+					"<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">"
+					+ "<soap:Body><GetLinesResponse xmlns=\"http://example.org/dimebridge/\" /></soap:Body></soap:Envelope>"));
+				MemoryStream result = new MemoryStream();
+				new BinaryFormatter().Serialize(result, new List<string> { "Line 1" });
+				DimeWriter writer = new DimeWriter(response.OutputStream);
+				writer.WriteRecord("http://schemas.xmlsoap.org/soap/envelope/", TypeFormat.Uri, envelope, false);
+				writer.WriteRecord(attachmentType, TypeFormat.MediaType, result, true);
+				response.Close();
+			});
+			try
+			{
+				Exception e = Assert.ThrowsAny<Exception>(() => new LinesClient(url).GetLines(1));
+				Assert.Contains(error, e.Message);
+				await answer;
+			}
+			finally
+			{
+				server.Close();
+			}
 		}
 	}
 }
