@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Reflection;
 using System.IO;
 using System.Text;
@@ -469,6 +470,7 @@ namespace WelvaLix.SoapExtensionUtil
 					if(parameterValues[0] == null)
 					{
 						IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+						formatter.Binder = new DimeBridgeBinder(message.MethodInfo.ReturnType);
 						parameterValues[0] = formatter.Deserialize(FirstAttachment);
 
 						System.Diagnostics.Trace.WriteLine(
@@ -486,6 +488,42 @@ namespace WelvaLix.SoapExtensionUtil
 		} // SoapClientMessageAfterDeserialize
 		#endregion  Overriding methods
 	} // class DimeBridge 
+
+	/// <summary>
+	/// Binds only the types that the expected result is made of: the type itself, its base types,
+	/// its element type and the types of its serialized fields, followed through. Any other type
+	/// in the attachment is refused.
+	/// </summary>
+	public class DimeBridgeBinder : SerializationBinder
+	{
+		private Hashtable _allowedTypes = new Hashtable();
+
+		public DimeBridgeBinder(Type expectedType)
+		{
+			Allow(expectedType);
+		}
+
+		private void Allow(Type type)
+		{
+			if (type == null || _allowedTypes.ContainsKey(type.FullName))
+				return;
+			_allowedTypes[type.FullName] = type;
+			Allow(type.BaseType);
+			Allow(type.GetElementType());
+			foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+				if (!field.IsNotSerialized)
+					Allow(field.FieldType);
+		}
+
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			Type type = _allowedTypes[typeName] as Type;
+			if (type == null)
+				throw new SerializationException(
+					string.Format("DimeBridge - the attachment holds the unexpected type '{0}'", typeName));
+			return type;
+		}
+	} // class DimeBridgeBinder
 
 	/// <summary>
 	/// Attribute attaching the DimeBridge extension to a web method.

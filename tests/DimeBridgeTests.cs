@@ -123,6 +123,7 @@ namespace WelvaLix.SoapExtensionUtil.Tests
 		/// A server answers with an emptied result and an attachment that does not hold a string[]
 		/// </summary>
 		[Theory]
+		[InlineData("image/object", "unexpected type")]
 		[InlineData("image/png", "wrong attachment type")]
 		public async Task AttachmentNotHoldingTheResultTypeFailsTheCall(string attachmentType, string error)
 		{
