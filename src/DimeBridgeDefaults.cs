@@ -356,8 +356,8 @@ namespace WelvaLix.SoapExtensionUtil
 				|| ResponseSoapContext.Current == null || (ResponseSoapContext.Current != null && ResponseSoapContext.Current.Attachments.Count != 0))
 				return;
 
-			object[] paraValues = (((message.GetType().BaseType.GetField("parameterValues", binding).GetValue(message)) as object[]));
-			object returnObj = paraValues != null && paraValues.Length > 0 ? paraValues[0] : null;
+			object[] parameterValues = message.GetType().BaseType.GetField("parameterValues", binding).GetValue(message) as object[];
+			object returnObj = parameterValues != null && parameterValues.Length > 0 ? parameterValues[0] : null;
 			if (returnObj == null)
 				return;
 			if (returnObj.GetType().IsValueType || returnObj is string)
@@ -372,7 +372,7 @@ namespace WelvaLix.SoapExtensionUtil
 				DimeAttachment att = new DimeAttachment("image/object", TypeFormat.MediaType, ms);
 				ResponseSoapContext.Current.Attachments.Add(att);
 
-				paraValues[0] = null;
+				parameterValues[0] = null;
 
 				System.Diagnostics.Trace.WriteLine(
 					string.Format(
@@ -466,7 +466,7 @@ namespace WelvaLix.SoapExtensionUtil
 			{
 				using(FirstAttachment) 
 				{
-					object[] parameterValues = (((message.GetType().BaseType.GetField("parameterValues", binding).GetValue(message)) as object[]));
+					object[] parameterValues = message.GetType().BaseType.GetField("parameterValues", binding).GetValue(message) as object[];
 					if(parameterValues[0] == null)
 					{
 						IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
