@@ -255,7 +255,7 @@ namespace WelvaLix.SoapExtensionUtil
 			string appDomainConfigInfo = "WebMethod"; 
 
 			// Check if there is any attribute attached 
-			if (Initializer != null && Initializer is DimeBridgeAttribute)
+			if (Initializer is DimeBridgeAttribute)
 			{
 				DimeBridgeAttribute attr = Initializer as DimeBridgeAttribute;
 				strDimeBridgeRequest = attr.Name;
@@ -353,7 +353,7 @@ namespace WelvaLix.SoapExtensionUtil
 		{
 
 			if (!bDimeBridgeEnable || !bIsDimeBridgeRequest || message.MethodInfo.IsVoid
-				|| ResponseSoapContext.Current == null || (ResponseSoapContext.Current != null && ResponseSoapContext.Current.Attachments.Count != 0))
+				|| ResponseSoapContext.Current == null || ResponseSoapContext.Current.Attachments.Count != 0)
 				return;
 
 			object[] parameterValues = message.GetType().BaseType.GetField("parameterValues", binding).GetValue(message) as object[];
