@@ -74,7 +74,7 @@ namespace WelvaLix.SoapExtensionUtil
 		{
 			return attribute;
 		}
-		public override object GetInitializer(Type WebServiceType) 
+		public override object GetInitializer(Type serviceType) 
 		{
 			// default
 			return null;
@@ -192,7 +192,7 @@ namespace WelvaLix.SoapExtensionUtil
 		{
 		}
 
-		#endregion Public overriden methods
+		#endregion Public methods
 
 		#region Public properties
 
